@@ -17,6 +17,17 @@ public sealed record AccessDecisionG3(
     public AccessDecision AsAccessDecision() => new(Tier, Reason, BytesPerJob);
 }
 
+/// <summary>The runtime access statement: tier, reason and per-job cap (null = unlimited).</summary>
+public sealed record AccessDecision(string Tier, string? Reason, long? BytesPerJob);
+
+/// <summary>A lease check's result, handed in by the app.</summary>
+public sealed record LeaseResult(bool Ok, long? BytesPerJob, DateTimeOffset? ValidUntil);
+
+/// <summary>A licence check's result, handed in by the app; OfflineOk when no fulfillment was reachable.</summary>
+public sealed record LicenseG3Result(bool Ok, bool OfflineOk, LicenseG3 License);
+
+public sealed record LicenseG3(DateTimeOffset? ValidUntil);
+
 /// <summary>
 /// Zugriffsentscheidung nach FEATURE_MATRIX.md: Lease bevorzugt; eine IUV-Lizenz ohne
 /// erreichbares Fulfillment (offline-ok) schaltet zeitlich begrenzt frei; sonst Demo.

@@ -17,10 +17,19 @@ public sealed record DemoSessionPolicy(
     public int MaxTick => Math.Max(1, MaxTickSeconds);
 }
 
-public interface IDemoStateStore
+/// <summary>The trusted time source of the demo ledger, with how far a saved timestamp may stand ahead of now.</summary>
+public sealed class TrustedClock
 {
-    byte[]? Load();
-    void Save(byte[] data);
+    private readonly Func<DateTimeOffset> _source;
+
+    public TrustedClock(Func<DateTimeOffset> source, TimeSpan skew)
+    {
+        _source = source;
+        Skew = skew;
+    }
+
+    public TimeSpan Skew { get; }
+    public DateTimeOffset Now() => _source();
 }
 
 public sealed class InMemoryDemoStateStore : IDemoStateStore

@@ -22,3 +22,6 @@ public sealed record DonationOffer(
         : Title.TryGetValue("en", out var en) ? en
         : Title.Values.FirstOrDefault() ?? Id;
 }
+
+/// <summary>How long the ticket runs, in days.</summary>
+public sealed record DurationSpec(int Days);

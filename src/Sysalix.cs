@@ -11,6 +11,8 @@ using System.Linq;
 using System.IO.Compression;
 using System.Text.Json.Serialization;
 using System.Globalization;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Crypto.Signers;
 
 namespace SYSALIX.Commercial.Core;
 
@@ -49,6 +51,62 @@ public sealed class OfferRequestException : Exception
 {
     public OfferRequestFailure Kind { get; }
     public string Code { get; }
+
+    public OfferRequestException(OfferRequestFailure kind, string code) : base(code)
+    {
+        Kind = kind;
+        Code = code;
+    }
+}
+
+/// <summary>Timestamps on the wire: ISO 8601 in UTC to the second.</summary>
+public static class SysalixTime
+{
+    public static string Format(DateTimeOffset t) =>
+        t.UtcDateTime.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+}
+
+/// <summary>Reads fields of a collector reply.</summary>
+public static class Envelope
+{
+    /// <summary>True, with the value, only when e is an object whose property is a JSON string.</summary>
+    public static bool Str(JsonElement e, string name, out string? value)
+    {
+        value = e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v)
+            && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        return value != null;
+    }
+}
+
+/// <summary>Signs requests with the device's Ed25519 key (a 32-byte seed).</summary>
+public static class DeviceRequestSigner
+{
+    public static byte[] PublicKey(byte[] seed) =>
+        new Ed25519PrivateKeyParameters(seed, 0).GeneratePublicKey().GetEncoded();
+
+    /// <summary>Lowercase hex of the first 8 bytes of the public key's SHA-256.</summary>
+    public static string DeviceKeyId(byte[] publicKey) =>
+        Convert.ToHexStringLower(SHA256.HashData(publicKey), 0, 8);
+
+    /// <summary>The request body: the canonical payload (action and fields, keys in ordinal order,
+    /// offer_version and offers_sequence as integers), the device key and the payload's signature.</summary>
+    public static string Make(string action, Dictionary<string, string> fields, byte[] seed)
+    {
+        var canonical = new SortedDictionary<string, object>(StringComparer.Ordinal) { ["action"] = action };
+        foreach (var (k, v) in fields)
+            canonical[k] = k is "offer_version" or "offers_sequence" ? long.Parse(v, CultureInfo.InvariantCulture) : v;
+        var payload = JsonSerializer.Serialize(canonical);
+        var signer = new Ed25519Signer();
+        signer.Init(true, new Ed25519PrivateKeyParameters(seed, 0));
+        var bytes = Encoding.UTF8.GetBytes(payload);
+        signer.BlockUpdate(bytes, 0, bytes.Length);
+        return JsonSerializer.Serialize(new Dictionary<string, string>
+        {
+            ["payload"] = payload,
+            ["device_key"] = Convert.ToBase64String(PublicKey(seed)),
+            ["signature"] = Convert.ToBase64String(signer.GenerateSignature())
+        });
+    }
 }
 
 /// <summary>The wire result of a poll or a submit.</summary>

@@ -13,7 +13,7 @@ public enum OfferRequestOutcomeKind { Sent, NotSent, Waiting, Rejected, License,
 public interface IDemoStateStore
 {
     /// <summary>Saved local state bytes; null when there is none or the state cannot be read.</summary>
-    byte[] Load();
+    byte[]? Load();
 
     /// <summary>Atomically saves the current state bytes (CRLF JSON).</summary>
     void Save(byte[] data);
