@@ -95,8 +95,7 @@ public sealed class OfferRequestTests : IDisposable
             "de", "linux", "1.2", "abc");
         Assert.Equal(["product", "offer", "name", "email", "computerLabel", "note", "language", "platform",
             "appVersion", "machineID"], draft.Problems());
-        Assert.Empty((draft with { ProductId = "sysalix-cursorpro", OfferId = "pro-1", OfferVersion = 3, OffersSequence = null,
-            Name = "Ana", Email = "ana@example.com", ComputerLabel = "", Note = "", Language = "ro", Platform = "macos",
-            AppVersion = "1.2.3", MachineId = "ABCDEFGH23" }).Problems());
+        Assert.Empty(new OfferRequestDraft("sysalix-cursorpro", "pro-1", 3, null, "Ana", "ana@example.com", "", "",
+            "ro", "macos", "1.2.3", "ABCDEFGH23").Problems());
     }
 }
