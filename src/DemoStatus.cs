@@ -2,10 +2,6 @@ namespace SYSALIX.Commercial.Core;
 
 public abstract record DemoStatus
 {
-    protected DemoStatus()
-    {
-    }
-
     /// <summary>
     /// Only Available allows features; Locked always yields false.
     /// </summary>
