@@ -1,14 +1,11 @@
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Security.Cryptography;
-using System.Linq;
-using System.IO.Compression;
 using System.Text.Json.Serialization;
 using System.Globalization;
 using Org.BouncyCastle.Crypto.Parameters;
@@ -140,7 +137,7 @@ public sealed class OfferRequestClient
             ["request_id"] = requestId,
             ["product_id"] = d.ProductId,
             ["offer_id"] = d.OfferId,
-            ["offer_version"] = d.OfferVersion.ToString(System.Globalization.CultureInfo.InvariantCulture),
+            ["offer_version"] = d.OfferVersion.ToString(CultureInfo.InvariantCulture),
             ["name"] = d.Name.Trim(),
             ["email"] = d.Email.Trim(),
             ["language"] = d.Language,
@@ -151,7 +148,7 @@ public sealed class OfferRequestClient
         // The sequence is sent only when present, as an invariant-culture integer. A null sequence
         // is left out, never written as "null".
         if (d.OffersSequence != null)
-            f["offers_sequence"] = ((long)d.OffersSequence).ToString(CultureInfo.InvariantCulture);
+            f["offers_sequence"] = d.OffersSequence.Value.ToString(CultureInfo.InvariantCulture);
         var label = d.ComputerLabel?.Trim();
         if (!string.IsNullOrEmpty(label)) f["computer_label"] = label;
         var note = d.Note?.Trim();
@@ -167,7 +164,7 @@ public sealed class OfferRequestClient
         var fields = Fields(requestId, d);
         // The offer is added after Fields, so it is signed along with the rest. For example, offer
         // "pro-1" at version 3 gives the JSON array ["offer:pro-1@3"].
-        fields["requested"] = System.Text.Json.JsonSerializer.Serialize(new[] { $"offer:{d.OfferId}@{d.OfferVersion}" });
+        fields["requested"] = JsonSerializer.Serialize(new[] { $"offer:{d.OfferId}@{d.OfferVersion}" });
         var r = await Send("request.submit", fields);
         if (!r.TryGetProperty("request", out var rq) || !Envelope.Str(rq, "request_id", out var id))
             throw new OfferRequestException(OfferRequestFailure.Malformed, "reply");
@@ -272,7 +269,7 @@ public sealed class OfferRequestStore
         {
             // A missing file, unreadable text or invalid JSON all mean no pending request.
             return File.Exists(_path)
-                ? System.Text.Json.JsonSerializer.Deserialize<PendingOfferRequest>(File.ReadAllText(_path))
+                ? JsonSerializer.Deserialize<PendingOfferRequest>(File.ReadAllText(_path))
                 : null;
         }
         catch { return null; }
@@ -285,7 +282,7 @@ public sealed class OfferRequestStore
         // Writing to a temporary file and then moving it over the target means Load sees either
         // the old file or the new one, never a partial write.
         var tmp = _path + ".tmp";
-        File.WriteAllText(tmp, System.Text.Json.JsonSerializer.Serialize(p));
+        File.WriteAllText(tmp, JsonSerializer.Serialize(p));
         File.Move(tmp, _path, overwrite: true);
     }
     /// <summary>

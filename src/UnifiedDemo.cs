@@ -1,6 +1,3 @@
-using System.Security.Cryptography;
-using System.Text.Json;
-
 namespace SYSALIX.Commercial.Core;
 
 // Outcomes of processing collector states (docs/offer-request-protocol.md).
