@@ -13,7 +13,7 @@ public sealed record AccessDecisionG3(
     public bool AllowsNewJob(long totalBytes) =>
         BytesPerJob is null || totalBytes <= BytesPerJob.Value;
 
-    /// <summary>Brücke zur bestehenden Laufzeit-Aussage (Stufe 2).</summary>
+    /// <summary>Brücke zur bestehenden Laufzeit-Aussage.</summary>
     public AccessDecision AsAccessDecision() => new(Tier, Reason, BytesPerJob);
 }
 
